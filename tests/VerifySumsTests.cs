@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -8,14 +9,25 @@ using Xunit;
 /// <summary>
 /// Проверка комплекта по SHA256SUMS (Program.VerifySums) на папках, которые делает сам тест.
 /// </summary>
-public class VerifySumsTests
+public class VerifySumsTests : IDisposable
 {
     private static readonly MethodInfo VerifySums = Assembly.Load("TSDExpertConnectSetup").GetType("Program", true)
         .GetMethod("VerifySums", BindingFlags.NonPublic | BindingFlags.Static);
 
-    private static string MakeKit()
+    private readonly List<string> kits = new List<string>();
+
+    public void Dispose()
+    {
+        foreach (string root in kits)
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
+    private string MakeKit()
     {
         string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        kits.Add(root);
         Directory.CreateDirectory(Path.Combine(root, "sub"));
         File.WriteAllText(Path.Combine(root, "a.txt"), "первый");
         File.WriteAllText(Path.Combine(root, "sub", "b.txt"), "второй");
