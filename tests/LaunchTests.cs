@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>
-/// Запуск собранного установщика: через stubs/start (J1) и без замены PowerShell (J3).
+/// Запуск собранного установщика: через stubs/start и без замены PowerShell.
 /// Тесты в одном классе, чтобы не шли одновременно: папка развёртывания у них общая.
 /// </summary>
 public class LaunchTests
@@ -40,11 +40,11 @@ public class LaunchTests
     public void ShowsErrorDialogWithoutPowerShellAndExitsWithOne()
     {
         using (Process launcher = Run("mono", "TSDExpertConnectSetup.exe"))
-        using (Process ok = Run("timeout", "120 xdotool search --sync --name \"TSD Expert\" getwindowname windowfocus --sync key Return"))
+        using (Process pressOk = Run("timeout", "120 xdotool search --sync --name \"TSD Expert\" getwindowname windowfocus --sync key Return"))
         {
-            Assert.True(ok.WaitForExit(130000));
-            Assert.Equal(0, ok.ExitCode);
-            Assert.Equal("TSD Expert — подключение к облаку", ok.StandardOutput.ReadToEnd().Trim());
+            Assert.True(pressOk.WaitForExit(130000));
+            Assert.Equal(0, pressOk.ExitCode);
+            Assert.Equal("TSD Expert — подключение к облаку", pressOk.StandardOutput.ReadToEnd().Trim());
             Assert.True(launcher.WaitForExit(60000));
             Assert.Equal(1, launcher.ExitCode);
         }
